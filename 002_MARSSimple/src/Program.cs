@@ -6,7 +6,10 @@ namespace MARS_Simple
     {
         static void Main(string[] args)
         {
-            YesMARS();
+            if (args.Length == 1)
+                NoMARS();
+            else
+                YesMARS();
         }
 
         static void NoMARS()

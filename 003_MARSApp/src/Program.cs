@@ -9,7 +9,10 @@ namespace MARSApp
 	{
 		static void Main(string[] args)
 		{
-			UseTrigger();
+			if (args.Length == 1)
+				UseOutput();
+			else
+				UseTrigger();
 		}
 
 		static void UseOutput()
