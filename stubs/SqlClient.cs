@@ -215,7 +215,7 @@ namespace System.Data.SqlClient
 
     // A batch running: its statements, split at ';', run up to the first that returns rows; Read and
     // NextResult go on from there, and Close runs the rest.
-    public class SqlDataReader
+    public class SqlDataReader : IDisposable
     {
         readonly SqlCommand command;
         readonly Queue<string> statements;
@@ -270,15 +270,19 @@ namespace System.Data.SqlClient
             if (open) command.Connection.Session.OpenReaders--;
             open = false;
         }
+
+        public void Dispose() => Close();
     }
 
-    public class SqlBulkCopy
+    public class SqlBulkCopy : IDisposable
     {
         readonly SqlConnection connection;
 
         public SqlBulkCopy(SqlConnection connection) { this.connection = connection; }
 
         public string DestinationTableName { get; set; }
+
+        public void Dispose() { }
 
         // Inserts each remaining row of the reader, by column position.
         public void WriteToServer(SqlDataReader reader)
