@@ -41,10 +41,10 @@ namespace MARStx2 {
                 cmd2.Parameters["@v"].Value = (Int32)rdr["VAL"] + 10;
                 cmd2.Parameters["@id"].Value = (Int32)rdr["ID"];
                 // ExecuteScalar returns the first column of the last SELECT in sql2, which is @v
-                // plus the current transaction count, not a row count.
-                Int32 rows_affacted = (Int32)cmd2.ExecuteScalar();
+                // plus the current transaction count: the VAL that the update set.
+                Int32 newVal = (Int32)cmd2.ExecuteScalar();
                 
-                Console.WriteLine("during while loop " + rows_affacted);
+                Console.WriteLine("during while loop " + newVal);
             }
             rdr.Close();
             conn.Close();
