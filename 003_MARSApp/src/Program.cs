@@ -42,7 +42,7 @@ namespace MARSApp
 					Console.WriteLine(r1[0]);
 					// The OUTPUT clause makes the update return one row per changed charge, so
 					// r1[0] is the member_no to look up.
-					cmd2.Parameters[0].Value = (int)r1[0];
+					cmd2.Parameters[0].Value = r1[0];
 					SqlDataReader r2 = cmd2.ExecuteReader();
 					while ( r2.Read() )
 					{
