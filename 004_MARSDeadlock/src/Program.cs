@@ -11,7 +11,6 @@ namespace MARSDeadlock
             SqlConnection cnn = new SqlConnection("server=.;integrated security=sspi;database=AdventureWorks;multipleactiveresultsets=true;async=true");
             SqlCommand cmd2 = new SqlCommand("set transaction isolation level serializable;begin tran;insert Sales.SalesOrderDetailTemp EXEC Sales.SalesInsert;commit", cnn);
             SqlCommand cmd1 = new SqlCommand("set transaction isolation level serializable;begin tran;select SalesOrderID from Sales.SalesOrderDetail;commit", cnn);
-            SqlDataReader reader2 = null;
             SqlDataReader reader1 = null;
 
             cnn.Open();

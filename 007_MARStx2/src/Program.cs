@@ -27,7 +27,6 @@ namespace MARStx2 {
             
             SqlCommand cmd1 = new SqlCommand(sql1, conn);
             SqlCommand cmd2 = new SqlCommand(sql2, conn);
-            SqlCommand cmd = new SqlCommand("select @@trancount", conn);
             cmd2.Parameters.Add("@v", SqlDbType.Int);
             cmd2.Parameters.Add("@id", SqlDbType.Int);
             
