@@ -25,9 +25,9 @@ public class ProgramTests
         Console.SetOut(output);
     }
 
-    string[] Run(string assembly, string program, params string[] args)
+    string[] Run(string program, params string[] args)
     {
-        Assembly.Load(assembly).GetType(program + ".Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+        Assembly.Load(program).GetType(program + ".Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
             .Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { args }, null);
         return Printed();
     }
@@ -53,7 +53,7 @@ public class ProgramTests
     [Fact]
     public void Test3CopiesEveryAuthorWhileReadingThem()
     {
-        Run("001_Test3", "Test3");
+        Run("Test3");
         Assert.Equal(3, Scalar("pubs", "select count(*) from authors_copy"));
         Assert.Equal(3, Scalar("pubs", "select count(*) from authors join authors_copy using (au_id, au_lname)"));
     }
@@ -61,34 +61,34 @@ public class ProgramTests
     [Fact]
     public void YesMarsReadsTwoReadersAtOnce()
     {
-        Assert.Equal(new[] { "172-32-1176", "New Hire - Job not specified" }, Run("002_MARSSimple", "MARS_Simple"));
+        Assert.Equal(new[] { "172-32-1176", "New Hire - Job not specified" }, Run("MARS_Simple"));
     }
 
     [Fact]
     public void NoMarsFailsAtTheSecondReader()
     {
-        Assert.Throws<InvalidOperationException>(() => Run("002_MARSSimple", "MARS_Simple", "nomars"));
+        Assert.Throws<InvalidOperationException>(() => Run("MARS_Simple", "nomars"));
         Assert.Equal(new[] { "got first reader" }, Printed());
     }
 
     [Fact]
     public void UseTriggerCommitsTheUpdate()
     {
-        Assert.Empty(Run("003_MARSApp", "MARSApp"));
+        Assert.Empty(Run("MARSApp"));
         Assert.Equal(0, Scalar("pubs", "select count(*) from jobs where job_desc <> @v", "foo"));
     }
 
     [Fact]
     public void UseOutputCodesTheSmallChargesAndPrintsTheirMembers()
     {
-        Assert.Equal(new[] { "3", "3", "1", "1" }, Run("003_MARSApp", "MARSApp", "output"));
+        Assert.Equal(new[] { "3", "3", "1", "1" }, Run("MARSApp", "output"));
         Assert.Equal("A,A,N,N", Scalar("credit", "select group_concat(charge_code) from (select charge_code from charge order by charge_no)"));
     }
 
     [Fact]
     public void MarsDeadlockInsertsWhileReading()
     {
-        Assert.Equal(Enumerable.Repeat("read one", 3), Run("004_MARSDeadlock", "MARSDeadlock"));
+        Assert.Equal(Enumerable.Repeat("read one", 3), Run("MARSDeadlock"));
         Assert.Equal(4, Scalar("AdventureWorks", "select count(*) from Sales.SalesOrderDetailTemp"));
     }
 
@@ -97,41 +97,41 @@ public class ProgramTests
     {
         Assert.Equal(new[] {
             "Reader 1: Option=lock_timeout,Value=-1", "Reader 2: Option=lock_timeout,Value=10",
-            "After closing sessions", "Reader 1: Option=lock_timeout,Value=10" }, Run("005_MARSOptions", "MARSOptions"));
+            "After closing sessions", "Reader 1: Option=lock_timeout,Value=10" }, Run("MARSOptions"));
         Assert.Equal(2, Scalar("pubs", "select count(*) from jobs where job_desc like @v", "row_"));
     }
 
     [Fact]
     public void MarsTransInsertsFromBothBatches()
     {
-        Assert.Empty(Run("006_MARSTrans", "MARSTrans"));
+        Assert.Empty(Run("MARSTrans"));
         Assert.Equal(2, Scalar("pubs", "select count(*) from jobs where job_desc like @v", "cmd_"));
     }
 
     [Fact]
     public void MarsTx2RollsBackTheOpenTransactionAtClose()
     {
-        Assert.Equal(new[] { "during while loop 21", "during while loop 31", "during while loop 41" }, Run("007_MARStx2", "MARStx2"));
+        Assert.Equal(new[] { "during while loop 21", "during while loop 31", "during while loop 41" }, Run("MARStx2"));
         Assert.Equal("10,20,30", Scalar("tempdb", "select group_concat(VAL) from (select VAL from TestMARS order by ID)"));
     }
 
     [Fact]
     public void MarsVersionUpdatesWhileReading()
     {
-        Assert.Equal(new[] { "10248" }, Run("008_MARSVersion", "MARSVersion"));
+        Assert.Equal(new[] { "10248" }, Run("MARSVersion"));
         Assert.Equal(4, Scalar("northwind", "select employeeid from orders where orderid = @v", 10248));
     }
 
     [Fact]
     public void EachProcedureRunByNameAddsItsRow()
     {
-        Assert.Equal(Enumerable.Repeat("test, 10, 10", 3), Run("example", "Example"));
+        Assert.Equal(Enumerable.Repeat("test, 10, 10", 3), Run("Example"));
     }
 
     [Fact]
     public void MyProc3InACallersTransactionScopeStillAddsMyProc2sRow()
     {
-        Assembly.Load("009_part");
+        Assembly.Load("StoredProcedures");
         using (TransactionScope scope = new TransactionScope())
         using (SqlConnection cn = new SqlConnection("database=pubs"))
         {

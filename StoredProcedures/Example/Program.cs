@@ -11,7 +11,7 @@ namespace Example
     {
         static void Main(string[] args)
         {
-            System.Reflection.Assembly.Load("009_part");
+            System.Reflection.Assembly.Load("StoredProcedures");
             using (SqlConnection cn = new SqlConnection("server=.;integrated security=sspi;database=pubs"))
             {
                 cn.Open();
